@@ -22,14 +22,15 @@ namespace JebJebGo.Tests
             Enter(Many(200));
             List.SortBy("cost");
             List.SortBy("name");
+            var comparer = AccessTools.FieldRefAccess<EditorPartList, IComparer<AvailablePart>>("currentPartSorting")(List);
             var expected = PartLoader.LoadedPartsList.Where(p => p.category == PartCategories.Cargo).ToList();
-            expected.Sort(AccessTools.FieldRefAccess<EditorPartList, IComparer<AvailablePart>>("currentPartSorting")(List));
+            expected.Sort(comparer);
             Assert.Equal(expected, Shown);
 
             var added = Part("added", "Part 17", cost: 3);
             PartLoader.LoadedPartsList.Add(added);
             expected.Add(added);
-            expected.Sort(AccessTools.FieldRefAccess<EditorPartList, IComparer<AvailablePart>>("currentPartSorting")(List));
+            expected.Sort(comparer);
             PartCategorizer.Instance.SelectCategory("Cargo");
             Assert.Equal(expected, Shown);
         }

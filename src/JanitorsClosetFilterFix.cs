@@ -254,7 +254,8 @@ namespace JebJebGo
                 foreach (DictionaryEntry entry in dict)
                 {
                     hash = Mix(hash, entry.Value == null ? 0 : RuntimeHelpers.GetHashCode(entry.Value));
-                    hash = Mix(hash, (entry.Value as ICollection)?.Count ?? -1);
+                    // A HashSet<T> is no ICollection, so Count is read by name.
+                    hash = Mix(hash, (int?)entry.Value?.GetType().GetProperty("Count")?.GetValue(entry.Value, null) ?? -1);
                 }
             }
             signature = hash;

@@ -408,7 +408,6 @@ namespace JebJebGo
                 }
 
                 var outcome = job.Result;
-                JebJebGoStatus.SearchesCompleted++;
                 var filter = new EditorPartListFilter<AvailablePart>("SearchFilter_",
                     part => outcome.Matches.Contains(part), "");
                 // Carried to ListRefreshPatch, which is what orders the parts.
@@ -416,6 +415,8 @@ namespace JebJebGo
                 var applyClock = Stopwatch.StartNew();
                 JebJebGoStatus.ThrowIfInjected("SearchApply");
                 searchFilterResult(categorizer, filter);
+                // Counted once applied, so a search that failed and fell back is not counted.
+                JebJebGoStatus.SearchesCompleted++;
                 JebJebGoStatus.LastApplyMs = applyClock.Elapsed.TotalMilliseconds;
                 searchFieldBackground(categorizer).color = Color.green;
                 searchRoutine(categorizer) = null;

@@ -39,6 +39,10 @@ namespace JebJebGo.Tests
 
                 ModFilterWindow.SetModButton("Test", true);
                 Assert.Equal(withFix, ShownNames);
+                asked = 0;
+                ModFilterWindow.modHash["Test"].RemoveWhere(part => part.name == "t1");
+                List.Refresh();
+                Assert.Equal(parts, asked);
                 JebJebGoStatus.JanitorsClosetFilterFix = false;
                 asked = 0;
                 List.Refresh();

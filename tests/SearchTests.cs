@@ -51,8 +51,10 @@ namespace JebJebGo.Tests
         {
             Enter(Parts);
             JebJebGoStatus.InjectFault = "SearchApply";
+            int completed = JebJebGoStatus.SearchesCompleted;
             Search("zorb");
             Assert.False(JebJebGoStatus.Enabled);
+            Assert.Equal(completed, JebJebGoStatus.SearchesCompleted);
             Assert.Contains("injected test fault", JebJebGoStatus.LastError);
             Assert.Equal(new[] { "inside", "tagged", "exact", "starts" }, ShownNames);
             Assert.Equal(ShownNames, Icons(List.partGrid));

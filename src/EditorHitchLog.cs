@@ -21,7 +21,9 @@ namespace JebJebGo
     /// gives the frame phases, garbage collections, and icons created and pending.
     /// Each time the editor scene is reached, it also lists the Harmony patches on
     /// the parts list and categorizer, the methods patched since the previous
-    /// visit, and the large persistent UI canvases.
+    /// visit, and the large persistent UI canvases. It runs just after FramePhases.First and
+    /// before other scripts, so a line counts all the work of the frame it measures.
+    [DefaultExecutionOrder(-31999)]
     internal sealed class EditorHitchLog : MonoBehaviour
     {
         /// <summary>

@@ -89,6 +89,29 @@ namespace JebJebGo.Tests
             Thread.Sleep(600);
             var hitch = NewLogs(() => Frames(1));
             Assert.Single(hitch, line => line.StartsWith("[JebJebGo] editor hitch") && line.Contains("phases ms ["));
+
+            // A refresh that another script runs early in its frame is told in the line of that frame.
+            bool slow = true;
+            List.ExcludeFilters.AddFilter(new EditorPartListFilter<AvailablePart>("Slow Test", part =>
+            {
+                if (slow) Thread.Sleep(600);
+                slow = false;
+                return true;
+            }, ""));
+            new GameObject("early").AddComponent<EarlyRefresh>();
+            hitch = NewLogs(() => Frames(2)).Where(line => line.StartsWith("[JebJebGo] editor hitch")).ToArray();
+            Assert.Single(hitch);
+            Assert.DoesNotContain("stock refresh incl. all mods 0.0 ms", hitch[0]);
+        }
+
+        [DefaultExecutionOrder(-100)]
+        sealed class EarlyRefresh : MonoBehaviour
+        {
+            void Update()
+            {
+                List.Refresh();
+                Destroy(this);
+            }
         }
     }
 }
